@@ -63,7 +63,7 @@ static class Program
             var zuneAsm = Patches.LoadPatched(zunePath, gameDir);
             // extract built-in shader sources from the original assembly and register them
             RegisterBuiltInShaders(zuneAsm, zunePath);
-            Assembly asm = Patches.LoadPatched(Path.Combine(gameDir, GameExe), gameDir);
+            Assembly asm = Patches.LoadPatched(PathUtilFind(Path.Combine(gameDir, GameExe)), gameDir);
             var entry = asm.EntryPoint ?? throw new Exception("PGRZune.exe has no entry point");
             InstallStateProbe(asm);
             Pc.Log($"starting {asm.FullName}");
