@@ -20,7 +20,7 @@ static class Patches
     {
         // The game folder is searched before the launcher folder when Cecil resolves referenced
         // assemblies while importing and writing.
-        var resolver = new DefaultAssemblyResolver();
+        using var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(gameDir);
         resolver.AddSearchDirectory(AppContext.BaseDirectory);
         // InMemory reads the whole file up front, and Immediate loads all metadata at once, so the
