@@ -172,11 +172,11 @@ static class Program
         // All three fragment shaders share one source and differ only in their blend values.
         string addFrag = alphaFrag, noneFrag = alphaFrag;
         Reg("SpriteBatch_VertShader", vertSrc, false, Array.Empty<uint>());
-        Reg("SpriteBatch_FragShader_Alpha", alphaFrag, true, new[] { (uint)Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE_MINUS_SRC_ALPHA, (uint)Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
+        Reg("SpriteBatch_FragShader_Alpha", alphaFrag, true, new[] { Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE_MINUS_SRC_ALPHA, Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
         // This differs from Alpha only in its third value, ONE instead of ONE_MINUS_SRC_ALPHA;
         // None uses ONE and ZERO throughout.
-        Reg("SpriteBatch_FragShader_Add", addFrag, true, new[] { (uint)Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE, (uint)Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
-        Reg("SpriteBatch_FragShader_None", noneFrag, true, new[] { (uint)Gl.FUNC_ADD, Gl.ONE, Gl.ZERO, (uint)Gl.FUNC_ADD, Gl.ONE, Gl.ZERO });
+        Reg("SpriteBatch_FragShader_Add", addFrag, true, new[] { Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE, Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
+        Reg("SpriteBatch_FragShader_None", noneFrag, true, new[] { Gl.FUNC_ADD, Gl.ONE, Gl.ZERO, Gl.FUNC_ADD, Gl.ONE, Gl.ZERO });
     }
 
     /// <summary>
