@@ -169,14 +169,13 @@ static class Program
         catch (Exception e) { Pc.Log("built-in shader scan failed: " + e.Message); }
         // If either source is missing, no built-in shader is registered.
         if (vertSrc == null || alphaFrag == null) { Pc.Log("warning: sprite shader source not found in Microsoft.Xna.Zune.dll"); return; }
-        // All three fragment shaders share one source and differ only in their blend values.
-        string addFrag = alphaFrag, noneFrag = alphaFrag;
         Reg("SpriteBatch_VertShader", vertSrc, false, Array.Empty<uint>());
+        // All three fragment shaders share one source and differ only in their blend values.
         Reg("SpriteBatch_FragShader_Alpha", alphaFrag, true, new[] { Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE_MINUS_SRC_ALPHA, Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
         // This differs from Alpha only in its third value, ONE instead of ONE_MINUS_SRC_ALPHA;
         // None uses ONE and ZERO throughout.
-        Reg("SpriteBatch_FragShader_Add", addFrag, true, new[] { Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE, Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
-        Reg("SpriteBatch_FragShader_None", noneFrag, true, new[] { Gl.FUNC_ADD, Gl.ONE, Gl.ZERO, Gl.FUNC_ADD, Gl.ONE, Gl.ZERO });
+        Reg("SpriteBatch_FragShader_Add", alphaFrag, true, new[] { Gl.FUNC_ADD, Gl.SRC_ALPHA, Gl.ONE, Gl.FUNC_ADD, Gl.ONE, Gl.ONE_MINUS_SRC_ALPHA });
+        Reg("SpriteBatch_FragShader_None", alphaFrag, true, new[] { Gl.FUNC_ADD, Gl.ONE, Gl.ZERO, Gl.FUNC_ADD, Gl.ONE, Gl.ZERO });
     }
 
     /// <summary>
